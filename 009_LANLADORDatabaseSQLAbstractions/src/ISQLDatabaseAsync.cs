@@ -9,14 +9,14 @@ namespace LANLADOR.Database.SQL.Abstractions
     /// <summary>
     /// Asynchronous counterpart of ISQLDatabase with the same operations. Unlike ISQLDatabase it
     /// does not extend IDisposable, so callers cannot rely on a using block to release an
-    /// implementation. Every method takes an optional CancellationToken that defaults to one that
-    /// is never cancelled. CreateCommandParameter returns a Task even though its name lacks the
+    /// implementation; it is released with await using instead. Every method takes an optional
+    /// CancellationToken that defaults to one that is never cancelled. CreateCommandParameter returns a Task even though its name lacks the
     /// Async suffix, so it must be awaited like the rest. Each Execute method comes as a pair: one
     /// takes raw command text, the other an ISQLCommand that carries its own command type,
     /// parameters and transaction. CommitTransactionAsync and RollbackTransactionAsync take an
     /// ISQLTransaction, such as one created by CreateTransactionAsync.
     /// </summary>
-    public interface ISQLDatabaseAsync : Database.Abstractions.IDatabase
+    public interface ISQLDatabaseAsync : System.IAsyncDisposable, Database.Abstractions.IDatabase
     {
         /// <summary>
         /// Closes the connection.

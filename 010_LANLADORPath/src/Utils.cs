@@ -112,6 +112,11 @@ namespace LANLADOR.Path
                         results.AddRange(split);
                     }
                 }
+                else if (i == 0 && path.StartsWith("/") && !RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
+                {
+                    // The root slash of a literal absolute path is kept the same way.
+                    results.Add("/" + paths[i]);
+                }
                 else
                 {
                     results.Add(paths[i]);

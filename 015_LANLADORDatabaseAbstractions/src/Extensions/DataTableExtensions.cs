@@ -6,6 +6,40 @@ namespace LANLADOR.Database.Abstractions.Extensions
     public static class DataTableExtensions
     {
         /// <summary>
+        /// Flags enum. All currently equals ColumnExist, so passing All or ColumnExist behaves the
+        /// same.
+        /// </summary>
+        public enum GetValueSafetyOptions
+        {
+            None = 0x0,
+            ColumnExist = 0x1,
+            All = ColumnExist
+        }
+
+        public enum HasColumnSearchOptions
+        {
+            None = 0x0,
+            CaseInsensitive = 0x1,
+            All = CaseInsensitive,
+        }
+
+        /// <summary>
+        /// Same rules as the overload taking columnExists, which is true when ColumnExist is set.
+        /// With None the lookup is skipped, so a missing column makes the DataRow indexer throw.
+        /// </summary>
+        public static TValueType GetValue<TValueType>(this DataRow dataRow, string columnName, GetValueSafetyOptions safetyOptons)
+            => GetValue<TValueType>(dataRow, columnName, safetyOptons.HasFlag(GetValueSafetyOptions.ColumnExist));
+
+        public static TValueType GetValue<TValueType>(this DataRow dataRow, int columnIdx, GetValueSafetyOptions safetyOptons)
+            => GetValue<TValueType>(dataRow, columnIdx, safetyOptons.HasFlag(GetValueSafetyOptions.ColumnExist));
+
+        /// <summary>
+        /// With None, the lookup is left to DataColumnCollection.Contains.
+        /// </summary>
+        public static bool HasColumn(this DataRow dataRow, string columnName, HasColumnSearchOptions searchOptions)
+            => HasColumn(dataRow, columnName, searchOptions.HasFlag(HasColumnSearchOptions.CaseInsensitive));
+
+        /// <summary>
         /// Returns default for a null row, a null or empty name, a missing column or a null or
         /// DBNull cell, e.g. 0 for int and null for string. With columnExists false the existence
         /// check is skipped and the row indexer throws for an unknown name.

@@ -1,0 +1,10 @@
+namespace Claims.SeltaNor.SFTP.KeyGen.Verbs
+{
+    /// <summary>
+    /// Marker type for command-line verbs, letting Program dispatch them through a single handler
+    /// table.
+    /// </summary>
+    internal interface IVerb
+    {
+    }
+}
