@@ -1,4 +1,3 @@
-using LANLADOR.FileSerialization.Abstractions;
 using LANLADOR.FileSerialization.XML.Microsoft;
 using LANLADOR.Path;
 using dorbeTix.Relay.Formatters.EDISchemaFormatter.Schema;
