@@ -184,7 +184,7 @@ public class Program
             x.DefaultApiVersion = new ApiVersion ( 1, 0 );
             x.AssumeDefaultVersionWhenUnspecified = true;
             x.ReportApiVersions = true;
-        } );
+        } ).AddMvc ();
 
         controllerBuilder.AddJsonOptions ( options =>
         {

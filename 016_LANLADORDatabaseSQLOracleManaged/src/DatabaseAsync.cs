@@ -16,7 +16,7 @@ namespace LANLADOR.Database.SQL.OracleManagedDataAccessCore
     /// configuration's connection dictionary when the connection opens. Commands run on the open
     /// connection; disposing closes it.
     /// </summary>
-    public class DatabaseAsync : ISQLDatabaseAsync
+    public class DatabaseAsync : ISQLDatabaseAsync, IDisposable
     {
         /// <summary>
         /// The connection.
@@ -141,6 +141,11 @@ namespace LANLADOR.Database.SQL.OracleManagedDataAccessCore
             await _connection.CloseAsync();
             await _connection.DisposeAsync();
         }
+
+        /// <summary>
+        /// Closes and releases the connection when a service scope is disposed synchronously.
+        /// </summary>
+        public void Dispose() => _connection.Dispose();
 
         /// <summary>
         /// Creates a command on this connection with the given text.

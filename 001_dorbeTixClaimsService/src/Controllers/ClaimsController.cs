@@ -4,7 +4,7 @@ using LANLADOR.Security.Abstractions.Cryptography.Generic;
 using Asp.Versioning;
 using dorbeTix.Claims.Service.Requests;
 using dorbeTix.Claims.Service.Responses;
-using Claims.SeltaNor.SFTP.Exceptions;
+using dorbeTix.Claims.Service.Validation;
 using Claims.SeltaNor.SFTP.Model;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;

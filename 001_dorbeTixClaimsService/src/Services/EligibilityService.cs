@@ -10,6 +10,7 @@ using LANLADOR.Serialization.EDI.Abstractions;
 using LANLADOR.Serialization.EDI.Parsers;
 using LANLADOR.Serialization.XML.Abstractions;
 using System.Threading.Tasks;
+using ServiceProviderOptions = dorbeTix.Claims.Service.Configuration.ServiceProviderOptions;
 
 namespace dorbeTix.Claims.Service.Services;
 
