@@ -142,7 +142,7 @@ public class Program
             // Requests without a version are routed to 1.0 instead of being rejected.
             x.AssumeDefaultVersionWhenUnspecified = true;
             x.ReportApiVersions = true;
-        });
+        }).AddMvc();
 
         mvcBuilder.AddJsonOptions(options =>
         {
