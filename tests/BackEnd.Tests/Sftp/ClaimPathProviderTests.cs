@@ -21,9 +21,9 @@ public class ClaimPathProviderTests
     {
         var provider = Provider();
 
-        Assert.Matches(@"^Dorbetix\.42_claim_\d{14}\.837$", provider.GetUploadFileName(new ClaimFile("claim")));
-        Assert.Matches(@"^Dorbetix\.42_claim_\d{14}\.837$", provider.GetUploadFileName(new ClaimFile("Dorbetix.42_claim.837")));
-        Assert.Matches(@"^Dorbetix\.42_claim\.txt_\d{14}\.837$", provider.GetUploadFileName(new ClaimFile("claim.txt")));
+        Assert.Matches(@"^Dorbetix\.42_claim_\d{14}\.837$", provider.GetUploadFileName(new ClaimFile("", "claim")));
+        Assert.Matches(@"^Dorbetix\.42_claim_\d{14}\.837$", provider.GetUploadFileName(new ClaimFile("", "Dorbetix.42_claim.837")));
+        Assert.Matches(@"^Dorbetix\.42_claim\.txt_\d{14}\.837$", provider.GetUploadFileName(new ClaimFile("", "claim.txt")));
     }
 
     [Fact]
@@ -42,16 +42,5 @@ public class ClaimPathProviderTests
 
         Assert.Equal("/Medical/fromEHG/done/a.999", provider.GetArchivePath(provider.GetRemotePath(new ResponseDocumentInfo { FileName = "a.999", IsMedical = true })));
         Assert.Throws<ArgumentException>(() => provider.GetArchivePath("a.999"));
-    }
-
-    private sealed record ClaimFile(string FileName) : ISubmitClaimDocument
-    {
-        public string Document => string.Empty;
-        public string AsString() => Document;
-    }
-
-    private sealed class Configured(ConfigurationSource configuration) : IConfigurator
-    {
-        public ConfigurationSource Configuration => configuration;
     }
 }

@@ -127,14 +127,4 @@ public sealed class SftpClaimsServiceTests : IDisposable
 
         Assert.Contains(listed.Cast<ResponseDocumentInfo>(), f => f.FileName == name);
     }
-
-    private sealed record ClaimFile(string Document, string FileName) : ISubmitClaimDocument
-    {
-        public string AsString() => Document;
-    }
-
-    private sealed class Configured(ConfigurationSource configuration) : IConfigurator
-    {
-        public ConfigurationSource Configuration => configuration;
-    }
 }
