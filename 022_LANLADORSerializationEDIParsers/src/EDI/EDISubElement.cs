@@ -4,10 +4,6 @@ namespace LANLADOR.Serialization.EDI.Parsers
 {
     public class EDISubElement : EDINode, IEDISubElement
     {
-        public EDISubElement()
-        {
-        }
-
         public EDISubElement(string value)
         {
             this.Value = value;

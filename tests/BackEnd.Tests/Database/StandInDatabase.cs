@@ -30,7 +30,7 @@ internal sealed class StandInDatabase : IDisposable
         return new DatabaseAsync(configuration);
     }
 
-    public async Task RunAsync(IEnumerable<string> sql)
+    private async Task RunAsync(IEnumerable<string> sql)
     {
         await using var database = Open();
         await database.OpenConnectionAsync();
