@@ -316,6 +316,7 @@ public class SftpClaimsService : IClaimsService, IPlugin
         return new ResponseDocument
         {
             FileName = responseDocument.FileName,
+            IsMedical = responseDocument.IsMedical,
             Document = document
         };
     }
@@ -355,6 +356,7 @@ public class SftpClaimsService : IClaimsService, IPlugin
         return new ArchivedResponseDocument()
         {
             FileName = responseDocument.FileName,
+            IsMedical = responseDocument.IsMedical,
         };
     }
 }

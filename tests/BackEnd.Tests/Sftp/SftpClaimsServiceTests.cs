@@ -92,6 +92,7 @@ public sealed class SftpClaimsServiceTests : IDisposable
 
         var documents = (await ClaimsService().GetResponseFilesAsync(request)).Cast<ResponseDocument>().ToList();
 
+        Assert.Equal([true, false], documents.Select(d => d.IsMedical));
         Assert.True(documents[0].FileExist);
         Assert.Equal("ISA*response~", documents[0].Document);
         Assert.False(documents[1].FileExist);
@@ -102,16 +103,17 @@ public sealed class SftpClaimsServiceTests : IDisposable
     public async Task Archive_moves_the_files_to_done_and_reports_the_missing_ones()
     {
         var present = Unique("present");
-        SftpServer.Put($"TEST/fromEHG/{present}", "277");
-        IEnumerable<ResponseDocumentInfo> request = [new() { FileName = present }, new() { FileName = Unique("missing"), IsMedical = true }];
+        SftpServer.Put($"Medical/fromEHG/TEST/{present}", "835");
+        IEnumerable<ResponseDocumentInfo> request = [new() { FileName = present, IsMedical = true }, new() { FileName = Unique("missing") }];
 
         var archived = (await ClaimsService().ArchiveResponseFilesAsync(request)).Cast<ArchivedResponseDocument>().ToList();
 
+        Assert.Equal([true, false], archived.Select(a => a.IsMedical));
         Assert.Equal([true, false], archived.Select(a => a.IsArchived));
         Assert.Equal([true, false], archived.Select(a => a.FileExist));
         using var client = SftpServer.Connect();
-        Assert.False(client.Exists($"TEST/fromEHG/{present}"));
-        Assert.Equal("277", client.ReadAllText($"TEST/fromEHG/done/{present}"));
+        Assert.False(client.Exists($"Medical/fromEHG/TEST/{present}"));
+        Assert.Equal("835", client.ReadAllText($"Medical/fromEHG/TEST/done/{present}"));
     }
 
     [Fact]
