@@ -17,6 +17,4 @@ public sealed class OracleClientFactory : DbProviderFactory
     public override DbCommand CreateCommand() => SqliteFactory.Instance.CreateCommand();
 
     public override DbParameter CreateParameter() => SqliteFactory.Instance.CreateParameter();
-
-    public override DbConnectionStringBuilder CreateConnectionStringBuilder() => SqliteFactory.Instance.CreateConnectionStringBuilder();
 }
