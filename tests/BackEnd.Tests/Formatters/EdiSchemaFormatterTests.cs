@@ -6,10 +6,10 @@ namespace BackEnd.Tests.Formatters;
 
 public class EdiSchemaFormatterTests
 {
-    private static async Task<string> FormatAsync(string schema)
+    private static async Task<string> FormatAsync(string schema, string data = "Data/eligibility-270.x12")
     {
         var formatter = new XmlTemplateFormatter(new Configuration { SchemaFile = TestData.PathOf("Formatters/Schemas/" + schema) });
-        var document = await EDISerializer.Default.DeserializeAsync<IEDIDocument>(TestData.Eligibility270);
+        var document = await EDISerializer.Default.DeserializeAsync<IEDIDocument>(File.ReadAllText(TestData.PathOf(data)));
         return formatter.Format(document).AsString();
     }
 
@@ -22,6 +22,14 @@ public class EdiSchemaFormatterTests
         Assert.Contains("NM1*PR*2*ACME INSURANCE*****PI*12345~", text);
         Assert.Contains("NM1*1P*1*SMITH*JOHN****XX*1234567893~", text);
         Assert.Contains("TRN*1*REF-93175-012547*9877281234~", text);
+    }
+
+    [Fact]
+    public async Task A_numeric_format_formats_a_numeric_sub_element()
+    {
+        var text = await FormatAsync("edi-conditions.xml", "Data/claim-837-professional.x12");
+
+        Assert.Contains("CLM*A1*100.00***11:B:1*Y*A*Y*Y~", text);
     }
 
     [Fact]

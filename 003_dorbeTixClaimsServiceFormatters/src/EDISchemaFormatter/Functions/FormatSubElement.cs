@@ -1,3 +1,4 @@
+using System.Globalization;
 using LANLADOR.Serialization.EDI.Abstractions;
 using dorbeTix.Claims.Service.Formatters.EDISchemaFormatter.Functions.Interfaces;
 using dorbeTix.Claims.Service.Formatters.Model;
@@ -89,10 +90,15 @@ public sealed class FormatSubElement : IFunctionExecutor
             return false;
         }
 
-        // GetValue is passed as a string, so numeric format specifiers such as F2 have no numeric
-        // effect on it; a string is printed as it stands, for example "{0:F2}" on "12.5" gives
-        // "12.5". A bad format string throws FormatException.
-        subElement.SetValue(string.Format(format, subElement.GetValue()));
+        // With a format specifier, a value that parses as a number is passed as a decimal, so
+        // numeric specifiers such as F2 apply, for example "{0:F2}" on "12.5" gives "12.50"; any
+        // other value is printed as it stands, so "REF-{0}" keeps "00123". A bad format string
+        // throws FormatException.
+        var value = subElement.GetValue();
+        object formatArg = format.Contains("{0:") && decimal.TryParse(value, NumberStyles.Number, CultureInfo.InvariantCulture, out var number)
+            ? number
+            : value;
+        subElement.SetValue(string.Format(CultureInfo.InvariantCulture, format, formatArg));
         return true;
     }
 }
