@@ -103,6 +103,11 @@ public sealed class Formatter : IValueFormatter<IDocument>, IFormatter
 				return false;
 			}
 
+			if (result == null)
+			{
+				continue;
+			}
+
 			#nullable disable warnings
 			// Both values are non-null here, because the two checks above return whenever exactly
 			// one is null and a null result with a null Result is not compared.
