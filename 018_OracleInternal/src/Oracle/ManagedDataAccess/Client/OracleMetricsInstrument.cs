@@ -100,8 +100,11 @@ namespace Oracle.ManagedDataAccess.Client
       }
       else
       {
-        foreach(KeyValuePair<string, CounterData> item in counterLevels) {
-          measurements.Add(new Measurement<long>(item.Value.Value, new KeyValuePair<string, object?>("Instance", item.Key)));
+        lock(lockObject)
+        {
+          foreach(KeyValuePair<string, CounterData> item in counterLevels) {
+            measurements.Add(new Measurement<long>(item.Value.Value, new KeyValuePair<string, object?>("Instance", item.Key)));
+          }
         }
       }
       return measurements;
