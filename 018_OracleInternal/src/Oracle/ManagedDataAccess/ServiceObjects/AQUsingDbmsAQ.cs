@@ -113,8 +113,8 @@ namespace Oracle.ManagedDataAccess.ServiceObjects
         agentAddress= (string)parms[L_AGENTADDRESS_OUT].Value;
       }
 
-      int index1 = agentAddress.LastIndexOf('.');
-      int index2 = agentAddress.LastIndexOf('@');
+      int index2 = agentAddress == null ? -1 : agentAddress.LastIndexOf('@');
+      int index1 = agentAddress == null ? -1 : (index2 != -1 ? agentAddress.LastIndexOf('.', index2) : agentAddress.LastIndexOf('.'));
       if (index1 != -1 && index2 != -1)
       {
         // expected full agent address queue.protocol@agent
@@ -147,7 +147,7 @@ namespace Oracle.ManagedDataAccess.ServiceObjects
 
         agentAddress = agentSchema + '.' + agentQueue;
       }
-      else
+      else if (agentAddress != null)
       {
         // agentAddress is most likely queue
         string agentQueue = agentAddress;
