@@ -699,9 +699,14 @@ namespace Oracle.ManagedDataAccess.Types
       string dsCustomTypeQN = "dataSource='"
                               + dataSource + "' " + CustomTypeName + "='" + customTypeName + "'";
 
-      // This check runs without the lock on a plain Dictionary; the lookup is repeated inside the
+      // This check reads the plain Dictionary under the lock; the lookup is repeated inside the
       // lock before anything is built.
-      if (!s_mapCustomTypeNameToUdtName.ContainsKey(dsCustomTypeQN))
+      bool isCached;
+      lock (s_lockObj)
+      {
+        isCached = s_mapCustomTypeNameToUdtName.TryGetValue(dsCustomTypeQN, out typeName);
+      }
+      if (!isCached)
       {
         //When dataasource + customTypeName is not founded 
         lock (s_lockObj)
@@ -872,8 +877,7 @@ namespace Oracle.ManagedDataAccess.Types
       }
       else
       {
-        // A cache hit returns without taking the lock or loading the mappings.
-        typeName = s_mapCustomTypeNameToUdtName[dsCustomTypeQN];
+        // A cache hit returns the value read under the lock without loading the mappings.
         return typeName;
       }
       return typeName;
