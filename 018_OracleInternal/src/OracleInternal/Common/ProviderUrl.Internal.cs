@@ -357,7 +357,9 @@ namespace OracleInternal.Common
       try
       {
         // try to create Uri as is, or add 'https://' and try to create Uri
-        UriBuilder uriBuilder = new UriBuilder(urlString);
+        UriBuilder uriBuilder = urlString.Contains(Uri.SchemeDelimiter)
+          ? new UriBuilder(urlString)
+          : new UriBuilder((string.IsNullOrEmpty(scheme) ? Uri.UriSchemeHttps : scheme) + Uri.SchemeDelimiter + urlString);
         if (string.IsNullOrEmpty(uriBuilder.Scheme))
         {
           // If port and scheme are set, override the scheme
