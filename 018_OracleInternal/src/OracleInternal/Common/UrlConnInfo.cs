@@ -785,13 +785,13 @@ namespace OracleInternal.Common
     }
 
     /// <summary>
-    /// Only the base state is copied here, not the connection details.
+    /// Copies the base state and the connection details into a new info.
     /// </summary>
     internal override UrlProviderInfo MakeCopy()
     {
       UrlConnInfo urlInfo = new UrlConnInfo();
 
-      base.MakeCopy(urlInfo);
+      MakeCopy(urlInfo);
 
       return urlInfo;
     }
@@ -835,7 +835,7 @@ namespace OracleInternal.Common
         {
           if (m_userPasswKey != ConfigPasswKey.None &&
               m_userPasswKey == connInfo.m_userPasswKey &&
-              !m_userOpaquePassw.Equals(connInfo.m_userOpaquePassw))
+              !OracleOpaqueString.Equals(m_userOpaquePassw, connInfo.m_userOpaquePassw))
           {
             userSecuredPassw = connInfo.m_userOpaquePassw;
             b = true;
@@ -843,7 +843,7 @@ namespace OracleInternal.Common
 
           if (m_proxyPasswKey != ConfigPasswKey.None &&
               m_proxyPasswKey == connInfo.m_proxyPasswKey &&
-              !m_proxyOpaquePassw.Equals(connInfo.m_proxyOpaquePassw))
+              !OracleOpaqueString.Equals(m_proxyOpaquePassw, connInfo.m_proxyOpaquePassw))
           {
             proxySecuredPassw = connInfo.m_proxyOpaquePassw;
             b = true;
@@ -940,7 +940,7 @@ namespace OracleInternal.Common
           // We have seen some cases where app is keeping both user and proxy password and updating 1 of them
           // Instead of checking for user or proxy we are updating both
           if (m_proxyPasswKey == ci.m_proxyPasswKey &&
-              ci.m_userOpaquePassw != null)
+              ci.m_proxyOpaquePassw != null)
           {
             m_urlRefreshedTime = ci.RefreshedTime;
             m_passwsUpdatedTime = ci.PasswUpdatedTime;
