@@ -1,5 +1,6 @@
 using OracleInternal.Json.Common;
 using System;
+using System.Globalization;
 using System.IO;
 using System.Numerics;
 using System.Text.Json;
@@ -356,7 +357,7 @@ namespace OracleInternal.Json.Binary
 
     internal void WriteBigDecimal(decimal value)
     {
-      WriteAscii(value.ToString());
+      WriteAscii(value.ToString(CultureInfo.InvariantCulture));
     }
 
     private void WriteBigInteger(BigInteger value)
@@ -375,17 +376,17 @@ namespace OracleInternal.Json.Binary
     }
 
     /// <summary>
-    /// ToString() here uses the current culture, so the text of non-integer values can differ with
-    /// the thread's culture.
+    /// ToString() here uses the invariant culture, so the text of non-integer values does not
+    /// depend on the thread's culture.
     /// </summary>
     internal void WriteFloat(float value)
     {
-      WriteAscii(value.ToString());
+      WriteAscii(value.ToString(CultureInfo.InvariantCulture));
     }
 
     internal void WriteDouble(double value)
     {
-      WriteAscii(value.ToString());
+      WriteAscii(value.ToString(CultureInfo.InvariantCulture));
     }
 
     /// <summary>
