@@ -271,13 +271,15 @@ namespace OracleInternal.Json.Binary
 
     public IEnumerator<OracleJsonValue> GetEnumerator()
     {
-      // Returns this same instance, so all enumerations share one cursor; GetEnumerator does not
-      // reset it, so a second foreach starts where the last one stopped unless Reset is called.
+      // Returns this same instance, so all enumerations share one cursor; GetEnumerator resets it
+      // so each foreach starts from the first element.
+      Reset();
       return this;
     }
 
     System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator()
     {
+      Reset();
       return this;
     }
 
