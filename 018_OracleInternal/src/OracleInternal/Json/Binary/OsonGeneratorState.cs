@@ -731,7 +731,7 @@ namespace OracleInternal.Json.Binary
     {
       if (m_numChildren[p1] != m_numChildren[p2]
         || m_numChildren[p1] == 0
-        || IsArray(m_ops[p1]) || IsArray(m_ops[p2])) return false;
+        || !IsObject(m_ops[p1]) || !IsObject(m_ops[p2])) return false;
       int c1 = FirstChild(p1);
       int c2 = FirstChild(p2);
       do
@@ -1549,7 +1549,7 @@ namespace OracleInternal.Json.Binary
 
     internal void WriteNumberAsString(decimal bd)
     {
-      byte[] bytes = System.Text.Encoding.UTF8.GetBytes(bd.ToString());
+      byte[] bytes = System.Text.Encoding.UTF8.GetBytes(bd.ToString(System.Globalization.CultureInfo.InvariantCulture));
       if (bytes.Length > OsonConstants.BYTE_MAX)
         throw new ArgumentException();
       AddOpAndValue(OsonConstants.NUM_STRING, bytes);
