@@ -380,7 +380,8 @@ namespace OracleInternal.Json.Binary
             else if (len <= OsonConstants.MAX_BIG_KEY_LENGTH && uniqueFields2 > 0)
             {
                 // Ids from the second dictionary are shifted past all ids of the first.
-                return uniqueFields + GetFieldId(key, hashIdArray2, fieldNames2);
+                int id2 = GetFieldId(key, hashIdArray2, fieldNames2);
+                return id2 < 0 ? -1 : uniqueFields + id2;
             }
             // Returns -1 when the key is too long or the matching dictionary is empty.
             return -1;
