@@ -11,8 +11,8 @@ using OracleInternal.Json.Common.Sql;
 namespace OracleInternal.Json.Binary
 {
     /// <summary>
-    /// Read-only object view over an encoded buffer; every change throws, and the object serves as
-    /// its own enumerator.
+    /// Read-only object view over an encoded buffer; every change throws, and the object also
+    /// implements an enumerator.
     /// </summary>
     internal class OsonObject : OsonAbstractObject, IOracleJsonObject, IDictionary<string, OracleJsonValue>, IEnumerator<KeyValuePair<string, OracleJsonValue>>
     {
@@ -325,14 +325,16 @@ namespace OracleInternal.Json.Binary
 
         IEnumerator<KeyValuePair<string, OracleJsonValue>> IEnumerable<KeyValuePair<string, OracleJsonValue>>.GetEnumerator()
         {
-            // Returns this same instance without resetting it, so nested or repeated loops share
-            // one cursor until Reset is called.
-            return this;
+            // Each call yields its own cursor, so nested or repeated loops are independent.
+            for (int i = 0; i < m_size; i++)
+            {
+                yield return new KeyValuePair<string, OracleJsonValue>(GetFieldName(i), (OracleJsonValue)GetValueInternal(GetChildOffset(i)));
+            }
         }
 
         IEnumerator IEnumerable.GetEnumerator()
         {
-            return this;
+            return ((IEnumerable<KeyValuePair<string, OracleJsonValue>>)this).GetEnumerator();
         }
 
         public KeyValuePair<string, OracleJsonValue> Current
