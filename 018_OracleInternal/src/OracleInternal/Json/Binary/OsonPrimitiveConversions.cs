@@ -219,9 +219,8 @@ namespace OracleInternal.Json.Binary
             hour += tzOffsetHours;
             minute += tzOffsetMinutes;
 
-            // A carry moves by at most one unit, into the hour and then into the day. The day is
-            // not carried into the month, so a day past month end, or day 0, can appear in the
-            // output text.
+            // A carry moves by at most one unit, into the hour, then the day, the month and the
+            // year.
             if (minute >= 60)
             {
                 hour += 1;
@@ -237,11 +236,31 @@ namespace OracleInternal.Json.Binary
             {
                 day += 1;
                 hour %= 24;
+                if (day > DateTime.DaysInMonth(year, month))
+                {
+                    day = 1;
+                    month += 1;
+                    if (month > 12)
+                    {
+                        month = 1;
+                        year += 1;
+                    }
+                }
             }
             else if (hour < 0)
             {
                 day -= 1;
                 hour = 24 + hour;
+                if (day < 1)
+                {
+                    month -= 1;
+                    if (month < 1)
+                    {
+                        month = 12;
+                        year -= 1;
+                    }
+                    day = DateTime.DaysInMonth(Math.Max(year, 1), month);
+                }
             }
 
             StringBuilder result = new StringBuilder(27);
@@ -331,9 +350,8 @@ namespace OracleInternal.Json.Binary
 
             int nano = Nanos(bytes);
 
-            // DateTime's seventh argument is milliseconds. Any nanos value of 1000 or more makes
-            // this constructor throw.
-            return new DateTime(year, month, day, hour, minute, second, nano);
+            // The nanoseconds are added as ticks of 100 ns.
+            return new DateTime(year, month, day, hour, minute, second).AddTicks(nano / 100);
         }
 
         internal static byte[] ToOracleDate(Common.IExceptionFactory f, DateTime local)
@@ -359,9 +377,9 @@ namespace OracleInternal.Json.Binary
         {
             int year = local.Year;
             YearError(f, year);
-            // Only whole milliseconds survive, and they are stored as microseconds. A zero
+            // Only whole milliseconds survive, and they are stored as nanoseconds. A zero
             // fraction selects the shorter 7-byte layout, which Nanos() then reads back as 0.
-            int us = local.Millisecond * 1000;
+            int us = local.Millisecond * 1000000;
             byte[] bytes = new byte[(us == 0) ? SIZE_TIMESTAMP_NOFRAC : SIZE_TIMESTAMP];
 
             bytes[0] = (byte)((year / LNXBASE) + LNXBASE);
@@ -415,8 +433,7 @@ namespace OracleInternal.Json.Binary
         }
 
         /// <summary>
-        /// The fractional field is read but never added, so the resulting TimeSpan has whole-second
-        /// precision.
+        /// The fractional field is added in ticks of 100 ns.
         /// </summary>
         internal static TimeSpan IntervalDSToDuration(byte[] raw)
         {
@@ -429,7 +446,7 @@ namespace OracleInternal.Json.Binary
                hours * SECONDS_PER_MINUTE * MINUTES_PER_HOUR +
                mins * SECONDS_PER_MINUTE +
                secs);
-            return TimeSpan.FromSeconds(seconds);
+            return TimeSpan.FromSeconds(seconds) + TimeSpan.FromTicks(nanos / 100);
         }
 
         /// <summary>
@@ -509,7 +526,7 @@ namespace OracleInternal.Json.Binary
             long rem_hours = duration.Hours % HOURS_PER_DAY;
             long rem_min = duration.Minutes % MINUTES_PER_HOUR;
             long rem_secs = total_seconds % (SECONDS_PER_MINUTE);
-            int rem_micro = duration.Milliseconds * 1000;
+            int rem_micro = duration.Milliseconds * 1000000;
 
             int days = (int)rem_days;
             if (days != rem_days)
