@@ -144,6 +144,14 @@ namespace OracleInternal.Json.Binary
         // allows. For example, with 100 bytes free and 30 chars pending, 25 chars are encoded.
         var len = EnsureCapacity(count * 4);
         len = len / 4;
+        if (len < count)
+        {
+          var lastchar = value[pos + len - 1];
+          if (lastchar >= MIN_HIGH_SURROGATE && lastchar <= MAX_HIGH_SURROGATE)
+          {
+            len--;
+          }
+        }
         m_pos += Encoding.UTF8.GetBytes(value, pos, len, m_buffer, m_pos);
         count -= len;
         pos += len;
