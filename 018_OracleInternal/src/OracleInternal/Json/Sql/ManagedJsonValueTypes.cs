@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Text;
 using System.Text.Json;
@@ -31,10 +32,9 @@ namespace OracleInternal.Json.Sql {
         }
 
         /// <summary>
-        /// Uses the whole array, not strLen, so a length passed to the two-argument constructor has
-        /// no effect on the returned text.
+        /// Uses strLen, so a length passed to the two-argument constructor limits the returned text.
         /// </summary>
-        internal string GetJsonString() { return new string(m_value, 0, m_value.Length); }
+        internal string GetJsonString() { return new string(m_value, 0, strLen); }
 
         internal int GetStringLen() { return strLen; }
 
@@ -70,10 +70,10 @@ namespace OracleInternal.Json.Sql {
         }
 
         /// <summary>
-        /// Convert.ToDecimal parses using the current culture and throws FormatException or
+        /// Convert.ToDecimal parses using the invariant culture and throws FormatException or
         /// OverflowException for text it cannot hold.
         /// </summary>
-        internal override decimal BigDecimalValue() { return Convert.ToDecimal(m_value); }
+        internal override decimal BigDecimalValue() { return Convert.ToDecimal(m_value, CultureInfo.InvariantCulture); }
         internal void Serialize(StringBuilder s) {
             try {
                 s.Append(m_value);
