@@ -495,8 +495,8 @@ namespace OracleInternal.Json.Sql
     {
       CheckNull(element);
 
-      // The index must already exist, or ArgumentOutOfRangeException is thrown.
-      m_list[index] = element;
+      // The index may range from 0 to Count, or ArgumentOutOfRangeException is thrown.
+      m_list.Insert(index, element);
     }
 
     private void CheckNull(OracleJsonValue element)
@@ -511,13 +511,11 @@ namespace OracleInternal.Json.Sql
     /// Removes the element at the specified position in this array.
     /// </summary>
     /// <param name="index"></param>
-    /// <returns>the element at the given position; a null value element is not removed</returns>
+    /// <returns>the element at the given position</returns>
     internal OracleJsonValue Remove(int index)
     {
-      // Elements that are the NULL singleton are returned but left in place, so the array length
-      // is unchanged for them.
+      // Elements that are the NULL singleton are removed like any other element.
       OracleJsonValue ret = m_list[index];
-      if (!object.ReferenceEquals(ret, OracleJsonValue.NULL))
       {
         m_list.RemoveAt(index);
       }
