@@ -1,5 +1,6 @@
 using OracleInternal.Json.Binary;
 using OracleInternal.Json.Common;
+using System.Globalization;
 using System.Numerics;
 
 namespace OracleInternal.Json.Sql
@@ -51,8 +52,8 @@ namespace OracleInternal.Json.Sql
       }
       else
       {
-        // Uses the current culture's formatting, so the separator may not be '.'.
-        return m_value.ToString();
+        // Uses the invariant culture's formatting, so the separator is always '.'.
+        return m_value.ToString(CultureInfo.InvariantCulture);
       }
     }
 
