@@ -1,5 +1,6 @@
 using System;
 using System.Text;
+using System.Globalization;
 using OracleInternal.Json.Common;
 using OracleInternal.Json.Binary;
 
@@ -76,8 +77,8 @@ namespace OracleInternal.Json.Sql
       }
       else
       {
-        // Uses the current culture's formatting.
-        return m_value.ToString();
+        // Uses invariant culture formatting.
+        return m_value.ToString(CultureInfo.InvariantCulture);
       }
     }
   }
