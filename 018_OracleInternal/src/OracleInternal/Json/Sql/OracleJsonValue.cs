@@ -35,7 +35,9 @@ namespace OracleInternal.Json.Sql
     /// </summary>
     public virtual String ToJsonString()
     {
-      // The base returns an empty string. TRUE, FALSE and NULL do not use m_str here.
+      // The shared TRUE, FALSE and NULL values return m_str; otherwise the base returns an empty string.
+      if (ReferenceEquals(this, NULL) || ReferenceEquals(this, TRUE) || ReferenceEquals(this, FALSE))
+        return m_str;
       return String.Empty;
     }
 
