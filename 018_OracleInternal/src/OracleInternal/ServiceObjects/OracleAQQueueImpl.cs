@@ -261,7 +261,6 @@ namespace OracleInternal.ServiceObjects
       init();
       int numOfMessages = messageProperties.Length;
 
-      try
       {
         for (int i = 0; i < numOfMessages; i++)
         {
@@ -297,6 +296,10 @@ namespace OracleInternal.ServiceObjects
           }
         }
 
+      }
+
+      try
+      {
         m_connImpl.AcquireConnectionLocks(false);
 
         m_ttcAqArray.WriteEnqueueArrayPayload(  queueName, enqueueOptions, 
