@@ -106,7 +106,7 @@ namespace OracleInternal.ServiceObjects
 
                     message = message.Trim();
                     // The body is split on spaces and tabs only, so every value must be a single
-                    // token. The one exception is timestamp, which is handled below.
+                    // token. The exceptions are timestamp and keys, which are handled below.
                     string[] eventArr = message.Split(new char[] { ' ', '\t' });
                     string val;
 
@@ -121,6 +121,18 @@ namespace OracleInternal.ServiceObjects
                             // Keys are lowercased here, so every lookup below uses lowercase
                             // names.
                             string key = val.Substring(0, indexEquals).ToLower();
+
+                            // The keys value holds a space between its parts, so tokens are
+                            // joined back until the closing parenthesis, and the BEGIN and END
+                            // labels give way to a comma, so "KEYS=(BEGIN=b END=e)" gives ["b","e"].
+                            if (string.Compare(key, "keys", true) == 0)
+                            {
+                                while (!val.EndsWith(")") && i + 1 < eventArr.Length)
+                                {
+                                    val = val + " " + eventArr[++i].Trim();
+                                }
+                                val = val.Replace("(BEGIN=", "(").Replace(" END=", ",");
+                            }
 
                             object value;
                             if ((string.Compare(key, "keys", true) == 0)  ||
