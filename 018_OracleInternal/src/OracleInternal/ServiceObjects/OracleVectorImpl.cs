@@ -231,11 +231,11 @@ namespace OracleInternal.ServiceObjects
                                 // parse back to the same value. The casts assume the elements
                                 // match numFormat; a mismatch, such as a double in a Float32
                                 // array, throws InvalidCastException.
-                                retStr = ((float)val).ToString("G9");
+                                retStr = ((float)val).ToString("G9", System.Globalization.CultureInfo.InvariantCulture);
                                 break;
                             case VectorNumFormat.Float64:
                             case VectorNumFormat.BinaryDouble:
-                                retStr = ((double)val).ToString("G17");
+                                retStr = ((double)val).ToString("G17", System.Globalization.CultureInfo.InvariantCulture);
                                 break;
                             // Int8, Binary and other formats use the element's default ToString,
                             // which depends on the current culture.
