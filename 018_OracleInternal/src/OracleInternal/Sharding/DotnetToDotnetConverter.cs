@@ -247,9 +247,13 @@ namespace OracleInternal.Sharding
       CONVERTERS.Add(new Key(typeof(OracleDecimal), typeof(OracleDecimal)),
                      (src, target, conn, srcExtra, targetExtra) =>
                      {
-                       // These same-type entries return BinData whole, so the length-prefix
-                       // trimming done for the other OracleDecimal sources is not applied here.
-                       return ((OracleDecimal)src).BinData;
+                       // The length prefix and trailing padding are dropped, as for the other
+                       // OracleDecimal sources.
+                       byte[] data = ((OracleDecimal)src).BinData;
+                       int numBytes = data[0];
+                       byte[] rc = new byte[numBytes];
+                       Array.Copy(data, 1, rc, 0, numBytes);
+                       return rc;
                      });
       CONVERTERS.Add(new Key(typeof(OracleString), typeof(OracleString)),
                      (src, target, conn, srcExtra, targetExtra) => {
