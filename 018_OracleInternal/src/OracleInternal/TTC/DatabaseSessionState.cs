@@ -64,7 +64,10 @@ internal class DatabaseSessionState
     byte[] overflow = templateOverflow.m_overflow;
     bool bComplete = templateOverflow.m_bComplete;
     if (bComplete && overflow != null)
+    {
       this.m_fullOverflow = overflow;
+      this.m_deltaOverflows = new ArrayList();
+    }
     else if (!bComplete && overflow != null)
     {
       // A delta is kept only when a full overflow is already held, since deltas build on it.
