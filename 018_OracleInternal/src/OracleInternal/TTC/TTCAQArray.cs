@@ -74,6 +74,8 @@ namespace OracleInternal.TTC
       aqxaqopt = AQXDEF_DEQ;
       aqxiters = _size;
       aqDequeueOptions = _aqDequeueOptions;
+      aqoArray = null;
+      aqMesgs = null;
       aqiArray = new TTCAQArrayInParams[aqxiters];
       for (int index = 0; index < aqxiters; index++)
       {
