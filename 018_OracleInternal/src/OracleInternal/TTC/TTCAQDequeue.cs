@@ -19,7 +19,7 @@ namespace OracleInternal.TTC
 		{
 			toh = new TTCtoh(mEngine);
 			aqm = new TTCAQMessage(mEngine, toh);
-			m_autoCommit = false;
+			m_autoCommit = bautoCommit;
 		}
 
 		//Methods
