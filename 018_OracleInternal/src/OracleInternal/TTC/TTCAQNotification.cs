@@ -381,6 +381,7 @@ namespace OracleInternal.TTC
         if (notificationQueueLen > 0)
         {
           m_notificationQueue = new Byte[notificationQueueLen];
+          m_notificationQueueName = null;
           Int32[] arrayCount = new Int32[1];
           m_orclConnImpl.m_marshallingEngine.UnmarshalCLR(m_notificationQueue, 0, arrayCount, 
               m_notificationQueue.Length, false);
@@ -393,6 +394,7 @@ namespace OracleInternal.TTC
         if (consumerNameLen > 0)
         {
           m_consumerName = new Byte[consumerNameLen];
+          m_consumerNameString = null;
           Int32[] arrayCount = new Int32[1];
           m_orclConnImpl.m_marshallingEngine.UnmarshalCLR(m_consumerName, 0, arrayCount, m_consumerName.Length, false);
           consumerNameLen = arrayCount[0];
@@ -410,7 +412,7 @@ namespace OracleInternal.TTC
       if (m_notificationQueue == null)
         return null;
 
-      // The string is converted once and cached. The cache is not cleared when Receive loads new
+      // The string is converted once and cached. The cache is cleared when Receive loads new
       // bytes.
       if (m_notificationQueueName == null)
         m_notificationQueueName = m_orclConnImpl.m_marshallingEngine.m_dbCharSetConv.ConvertBytesToString(m_notificationQueue, 0, m_notificationQueue.Length, null, true);
