@@ -75,6 +75,7 @@ namespace OracleInternal.TTC
                 else
                 {
                     m_marshallingEngine.MarshalNullPointer();
+                    m_marshallingEngine.MarshalUB4(0);
                 }
                 if (nameSpace.m_keyValues != null)
                 {
