@@ -34,6 +34,7 @@ namespace OracleInternal.TTC
       catch (Exception ex)
       {
         OracleException.HandleError(OracleTraceLevel.Private, OracleTraceTag.Error | OracleTraceTag.NetC, OracleTraceClassName.TTCPipeline, OracleTraceFuncName.AddAsPiggybackBlock, this.m_marshallingEngine?.m_oracleCommunication?.TraceObj, ex, null);
+        throw;
       }
       finally
       {
