@@ -235,7 +235,7 @@ namespace OracleInternal.UDT.Types
 
                 case CustomTypeCode.OracleString:
                     // A null OracleString value leaves bImage null.
-                    string oracleString = ((OracleString)customValue).Value;
+                    string oracleString = (customValue == null || ((OracleString)customValue).IsNull) ? null : ((OracleString)customValue).Value;
                     if (oracleString != null)
                     {
                         int stringLen = oracleString.Length;
