@@ -66,7 +66,7 @@ namespace OracleInternal.UDT.Types
         }
 
         // The constructor for an instance container with the value set by the user.
-        internal UDTClobInst(OracleConnection conn, UDTClobType clobType, OracleClob clob) : base(clobType, clob.m_clobImpl.m_lobLocator)
+        internal UDTClobInst(OracleConnection conn, UDTClobType clobType, OracleClob clob) : base(clobType, clob == null ? null : clob.m_clobImpl.m_lobLocator)
         {
         }
 
