@@ -1547,8 +1547,18 @@ namespace OracleInternal.UDT.Types
                 {
                     int elementCount = 0;
                     OracleDataReader elementsReader = GetDataReaderFromLocator(conn, udtInst, out elementCount);
-                    return GetElementsFromReader(conn, (IOracleArrayTypeFactory)m_customTypeFactory, elementsReader,
-                        elementCount, out elemStatusArray);
+                    try
+                    {
+                        return GetElementsFromReader(conn, (IOracleArrayTypeFactory)m_customTypeFactory, elementsReader,
+                            elementCount, out elemStatusArray);
+                    }
+                    finally
+                    {
+                        if (elementsReader != null)
+                        {
+                            elementsReader.Dispose();
+                        }
+                    }
                 }
             }
             catch (Exception ex)
