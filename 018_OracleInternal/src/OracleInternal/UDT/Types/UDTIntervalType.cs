@@ -223,7 +223,7 @@ namespace OracleInternal.UDT.Types
           case CustomTypeCode.UInt64:
           case CustomTypeCode.UInt64Nullable:
             OracleIntervalYM uTmpYmValue =
-            OracleIntervalYM.SetPrecision(new OracleIntervalYM((Double)(UInt64)customValue),
+            OracleIntervalYM.SetPrecision(new OracleIntervalYM((Int64)(UInt64)customValue),
               m_YMYearPrec);
             retVal = uTmpYmValue.InternalByteRepresentation;
             break;
