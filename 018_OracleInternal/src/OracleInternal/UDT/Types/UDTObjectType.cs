@@ -1721,7 +1721,7 @@ namespace OracleInternal.UDT.Types
       if(attrType.UDTTypeCode == UDTDbType.Object)
       {
           i = 1;
-          if(attrInst == null)
+          if((attrInst == null) || (attrInst.IsNull))
           {
             if (depth > 0)
             {
