@@ -58,6 +58,7 @@ namespace OracleInternal.UDT.Types
         /// </summary>
         public override void InitializePickleNull()
         {
+            ReleaseResource();
             base.InitializePickleNull();
             m_lobLocator = null;
         }
@@ -81,6 +82,7 @@ namespace OracleInternal.UDT.Types
             }
 
             // A zero length is treated the same as a null value.
+            ReleaseResource();
             m_imageLen = udtImageReader.ReadLength();
             if (m_imageLen > 0)
             {
@@ -94,6 +96,7 @@ namespace OracleInternal.UDT.Types
 
         public override void Initialize(UDTPickleContextReader udtImageReader,byte  lenFlags)
         {
+            ReleaseResource();
             m_imageLen = udtImageReader.ReadRestOfLength(lenFlags);
             if (m_imageLen > 0)
             {
