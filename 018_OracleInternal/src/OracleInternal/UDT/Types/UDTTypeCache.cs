@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Collections.Concurrent;
 using Oracle.ManagedDataAccess.Client;
 using OracleInternal.Common;
 using OracleInternal.UDT.Common;
@@ -12,8 +13,8 @@ namespace OracleInternal.UDT.Types
     /// </summary>
     class UDTTypeCache
     {
-        private class UDTTypesByName : Dictionary<string,UDTNamedType>{}
-        private class UDTTypeNamesByTOID : Dictionary<string, UDTSQLName>{}
+        private class UDTTypesByName : ConcurrentDictionary<string,UDTNamedType>{}
+        private class UDTTypeNamesByTOID : ConcurrentDictionary<string, UDTSQLName>{}
 
         /// <summary>
         /// Used only to tell caches apart in trace output.
@@ -83,14 +84,14 @@ namespace OracleInternal.UDT.Types
             {
                 // This unlocked check lets a cached name skip the lock. The name is checked again
                 // inside the lock because another thread may have added it between this check and
-                // taking the lock, and calling Add on a key that already exists throws.
+                // taking the lock.
                 if (!m_UDTTypeCache.ContainsKey(fullName))
                 {
                     lock (m_typeCacheLock)
                     {
                         if (!m_UDTTypeCache.ContainsKey(fullName))
                         {
-                            m_UDTTypeCache.Add(fullName, udtType);
+                            m_UDTTypeCache[fullName] = udtType;
                             if (ProviderConfig.m_bTraceLevelPrivate)
                             {
                                 Trace.Write( OracleTraceLevel.Private,
@@ -116,11 +117,10 @@ namespace OracleInternal.UDT.Types
                             {
                                 if (udtType.HasMetaData)
                                 {
-                                    // Remove followed by Add swaps the incomplete entry for the
+                                    // Assigning through the indexer swaps the incomplete entry for the
                                     // complete one under the same name. Later lookups then see the
                                     // metadata without loading it again.
-                                    m_UDTTypeCache.Remove(fullName);
-                                    m_UDTTypeCache.Add(fullName, udtType);
+                                    m_UDTTypeCache[fullName] = udtType;
                                     if (ProviderConfig.m_bTraceLevelPrivate)
                                     {
                                         Trace.Write( OracleTraceLevel.Private,
@@ -159,8 +159,7 @@ namespace OracleInternal.UDT.Types
                             // this class.
                             lock (m_typeCacheLock)
                             {
-                                m_UDTTypeCache.Remove(fullName);
-                                m_UDTTypeCache.Add(fullName, udtType);
+                                m_UDTTypeCache[fullName] = udtType;
                                 if (ProviderConfig.m_bTraceLevelPrivate)
                                 {
                                     Trace.Write( OracleTraceLevel.Private,
@@ -242,7 +241,7 @@ namespace OracleInternal.UDT.Types
                             udtSQLName = UDTObjectType.GetSQLNameFromTOID(conn, toid);                          
                             // Whatever the lookup returns is cached under this TOID, and later
                             // calls return it without asking the database.
-                            m_UDTToidCache.Add(toidString, udtSQLName);
+                            m_UDTToidCache[toidString] = udtSQLName;
                         }
                         else 
                         {
@@ -308,7 +307,7 @@ namespace OracleInternal.UDT.Types
                             // Metadata is loaded before the entry is added. If loading throws, the
                             // name stays out of the cache and the next call retries the load.
                             udtType = CreateUDTType(conn, schemaName, typeName);
-                            m_UDTTypeCache.Add(fullName, udtType);
+                            m_UDTTypeCache[fullName] = udtType;
                         }
                         else 
                         {
