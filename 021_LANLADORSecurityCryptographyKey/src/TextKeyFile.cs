@@ -169,15 +169,17 @@ public sealed class TextKeyFile : IKey, IKey<string>, IKeyFile {
 
         var builder = new StringBuilder();
         var buffer = new byte[bufferSizeInBytes];
+        var decoder = _encoding.GetDecoder();
         // The cancellation token is not passed to ReadAsync, so a read cannot be cancelled once
         // started.
         var bytesRead = await fileStream.ReadAsync(buffer, 0, buffer.Length);
 
         while (bytesRead > 0) {
-            // Each chunk is decoded on its own, so a multi-byte character split across two buffer
-            // reads decodes wrongly; with UTF-8 and a 1024-byte buffer, a character at bytes 1023
-            // and 1024 is affected.
-            builder.Append(_encoding.GetString(buffer, 0, bytesRead));
+            // A shared decoder keeps state between chunks, so a multi-byte character split across
+            // two buffer reads decodes correctly.
+            var chars = new char[decoder.GetCharCount(buffer, 0, bytesRead)];
+            decoder.GetChars(buffer, 0, bytesRead, chars, 0);
+            builder.Append(chars);
 
             bytesRead = await fileStream.ReadAsync(buffer, 0, buffer.Length);
         }
@@ -186,9 +188,9 @@ public sealed class TextKeyFile : IKey, IKey<string>, IKeyFile {
             throw new InvalidOperationException("Failed to load from stream");
         }
 
-        // Only '\n' splits lines, so a file using bare '\r' line endings becomes one entry and
-        // fails the three-segment check.
-        var data = builder.ToString().Split(['\n'], StringSplitOptions.RemoveEmptyEntries);
+        // Both '\r' and '\n' split lines, so blank lines in files with '\r\n' endings are dropped
+        // as empty entries.
+        var data = builder.ToString().Split(['\r', '\n'], StringSplitOptions.RemoveEmptyEntries);
 
         // Counted before trimming, so a line of only spaces still counts as a segment here, unlike
         // in Load.

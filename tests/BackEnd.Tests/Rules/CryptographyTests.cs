@@ -47,6 +47,11 @@ public class CryptographyTests
 
         Assert.Throws<InvalidOperationException>(() => new TextKeyFile().Load(path));
         await Assert.ThrowsAsync<InvalidOperationException>(() => new TextKeyFile().LoadAsync(path));
+
+        await File.WriteAllTextAsync(path, "HEADER\r\n\r\nHASH\r\nCONTENT\r\n");
+        var keyFile = new TextKeyFile();
+        await keyFile.LoadAsync(path);
+        Assert.Equal("HASH", keyFile.GetHash());
         File.Delete(path);
     }
 }
