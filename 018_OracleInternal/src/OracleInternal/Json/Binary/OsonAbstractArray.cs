@@ -48,9 +48,11 @@ namespace OracleInternal.Json.Binary
             {
                 return d;
             }
-            bool value = GetBooleanInternal(offset);
-            // Returns d unless the element is true, so a stored false yields d.
-            return value ? value : d;
+            int type = m_ctx.m_osonBuffer.GetUB1(offset);
+            // A stored true or false is returned as it is; any other value yields d.
+            if (type == OsonConstants.JZNOCT_JBOOLT_C) return true;
+            if (type == OsonConstants.JZNOCT_JBOOLF_C) return false;
+            return d;
         }
 
         internal int GetInt(int i)
