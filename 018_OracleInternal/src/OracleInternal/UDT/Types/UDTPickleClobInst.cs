@@ -60,6 +60,7 @@ namespace OracleInternal.UDT.Types
         /// </summary>
         public override void InitializePickleNull()
         {
+            ReleaseResource();
             base.InitializePickleNull();
             m_lobLocator = null;
         }
@@ -84,6 +85,7 @@ namespace OracleInternal.UDT.Types
 
             // The locator is kept in both fields, so the base class sees the same bytes as the
             // CLOB handle.
+            ReleaseResource();
             m_imageLen = udtImageReader.ReadLength();
             if (m_imageLen > 0)
             {
@@ -97,6 +99,7 @@ namespace OracleInternal.UDT.Types
 
         public override void Initialize(UDTPickleContextReader udtImageReader,byte  lenFlags)
         {
+            ReleaseResource();
             m_imageLen = udtImageReader.ReadRestOfLength(lenFlags);
             if (m_imageLen > 0)
             {
