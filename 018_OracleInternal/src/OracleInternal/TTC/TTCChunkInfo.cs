@@ -93,9 +93,9 @@ internal class TTCChunkInfo : TTCFunction
     }
     catch (Exception ex)
     {
-      // Errors are logged and not rethrown, so a caller cannot tell that the piggyback was partly
-      // written.
+      // Errors are logged and rethrown, so a caller never sends a partly written piggyback.
       OracleException.HandleError(OracleTraceLevel.Private, OracleTraceTag.Exception_268566528, OracleTraceClassName.TTCChunkInfo, OracleTraceFuncName.AddAsPiggyback, this.m_marshallingEngine?.m_oracleCommunication?.TraceObj, ex);
+      throw;
     }
     finally
     {
