@@ -78,9 +78,8 @@ namespace OracleInternal.Json.Sql
     /// <returns>string</returns>
     public override String ToJsonString()
     {     
-      // The text uses the current culture's decimal separator, unlike GetJsonString in
-      // OracleJsonDecimal, which always uses '.'.
-      return BigDecimalValue().ToString();
+      // The text always uses '.', as GetJsonString in OracleJsonDecimal does.
+      return BigDecimalValue().ToString(System.Globalization.CultureInfo.InvariantCulture);
     }
 
     internal virtual float FloatValue()
