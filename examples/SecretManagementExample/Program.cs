@@ -1,5 +1,5 @@
 // Walks one secret through the secret-management library. The argument is the connection string
-// of a database that has the secrets table (017_ZALDERENSecuritySecretManagement/sql/secrets.sql).
+// of a database that has the secrets table (ZALDEREN.Security.SecretManagement.Database/sql/secrets.sql).
 using ZALDEREN.Security.SecretManagement.Database.Factories;
 
 if (args.Length != 1)

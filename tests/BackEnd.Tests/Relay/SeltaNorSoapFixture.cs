@@ -8,7 +8,7 @@ namespace BackEnd.Tests.Relay;
 
 /// <summary>
 /// The clearing house's stand-in (stubs/SeltaNorSoap) as a real process on 127.0.0.1, and the SOAP
-/// GEN plug-in's settings file and key file (made with 007's program) beside the test assembly,
+/// GEN plug-in's settings file and key file (made with Endpoint.SeltaNor.SOAP.GEN.KeyGen) beside the test assembly,
 /// where the plug-in reads them. Test classes that look up eligibility join
 /// <see cref="Collection"/>, so none runs while another has the stand-in stopped.
 /// </summary>
