@@ -32,15 +32,15 @@ internal sealed class ContainsSegment : IFunctionExecutor
             return false;
         }
 
-        var funcArgumentContainer = arguments.Count();
-        if (funcArgumentContainer < 1)
+        var argumentsCount = arguments.Count();
+        if (argumentsCount < 1)
         {
             return false;
         }
 
         // Only the first value of each argument is used.
         var funcArg0 = arguments.ElementAt(0).FirstOrDefault()!;
-        if (funcArgumentContainer == 1)
+        if (argumentsCount == 1)
         {
             return ExecuteContainsSegment(document, Convert.ToString(funcArg0)!);
         }

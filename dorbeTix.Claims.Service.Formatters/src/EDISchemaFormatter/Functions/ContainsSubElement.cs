@@ -31,8 +31,8 @@ public sealed class ContainsSubElement : IFunctionExecutor
             return false;
         }
 
-        var funcArgumentContainer = arguments.Count();
-        if (funcArgumentContainer < 1)
+        var argumentsCount = arguments.Count();
+        if (argumentsCount < 1)
         {
             return false;
         }

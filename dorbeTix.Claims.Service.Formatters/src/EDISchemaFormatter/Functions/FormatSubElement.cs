@@ -40,8 +40,8 @@ public sealed class FormatSubElement : IFunctionExecutor
             return false;
         }
 
-        var funcArgumentContainer = arguments.Count();
-        if (funcArgumentContainer < 3)
+        var argumentsCount = arguments.Count();
+        if (argumentsCount < 3)
         {
             return false;
         }

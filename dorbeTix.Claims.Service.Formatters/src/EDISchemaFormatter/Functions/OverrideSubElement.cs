@@ -31,8 +31,8 @@ public sealed class OverrideSubElement : IFunctionExecutor
             return false;
         }
 
-        var funcArgumentContainer = arguments.Count();
-        if (funcArgumentContainer < 3)
+        var argumentsCount = arguments.Count();
+        if (argumentsCount < 3)
         {
             return false;
         }

@@ -31,8 +31,8 @@ internal class RemoveSubElement : IFunctionExecutor
             return false;
         }
 
-        var funcArgumentContainer = arguments.Count();
-        if (funcArgumentContainer < 2)
+        var argumentsCount = arguments.Count();
+        if (argumentsCount < 2)
         {
             return false;
         }

@@ -32,14 +32,14 @@ public sealed class SwapSegment : IFunctionExecutor
             return false;
         }
 
-        var funcArgumentContainer = arguments.Count();
-        if (funcArgumentContainer < 1)
+        var argumentsCount = arguments.Count();
+        if (argumentsCount < 1)
         {
             return false;
         }
 
         var funcArg0 = arguments.ElementAt(0).FirstOrDefault()!;
-        if (funcArgumentContainer == 1)
+        if (argumentsCount == 1)
         {
             return ExecuteSwapSegment(document, segment, Convert.ToString(funcArg0)!);
         }
