@@ -33,10 +33,10 @@ namespace dorbeTix.Claims.Service.Formatters.XmlWrapFormatter.Functions
             var xpath = arguments.ElementAt(0).FirstOrDefault();
             var value = arguments.ElementAt(1).FirstOrDefault();
 
-            return ExecuteRenameAttribute(document, Convert.ToString(xpath), Convert.ToString(value));
+            return ExecuteSetAttributeValue(document, Convert.ToString(xpath), Convert.ToString(value));
         }
 
-        private static bool ExecuteRenameAttribute(XDocument document, string xpath, string value)
+        private static bool ExecuteSetAttributeValue(XDocument document, string xpath, string value)
         {
             if (document.XPathEvaluate(xpath) is System.Collections.IEnumerable attributes)
             {

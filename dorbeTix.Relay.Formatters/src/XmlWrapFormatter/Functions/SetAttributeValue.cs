@@ -32,13 +32,13 @@ public class SetAttributeValue : IXmlFunctionExecutor
 		var arg1 = extractedArguments.ElementAt(0).FirstOrDefault();
 		var arg2 = extractedArguments.ElementAt(1).FirstOrDefault();
 
-		return ExecuteRenameAttribute(document, Convert.ToString(arg1), Convert.ToString(arg2));
+		return ExecuteSetAttributeValue(document, Convert.ToString(arg1), Convert.ToString(arg2));
 	}
 
 	/// <summary>
-	/// Despite its name, this method sets the value of the first attribute the XPath selects.
+	/// Sets the value of the first attribute the XPath selects.
 	/// </summary>
-	private static bool ExecuteRenameAttribute(XDocument document, string xpath, string value)
+	private static bool ExecuteSetAttributeValue(XDocument document, string xpath, string value)
 	{
 		var result = document.XPathEvaluate(xpath) as IEnumerable;
 
