@@ -136,8 +136,7 @@ namespace dorbeTix.Claims.Service.Formatters.XmlWrapFormatter
                     ExecuteFunction(document, function);
                 }
             }
-            var ffff = XDocumentToXmlDocumentSerializer.Default.Serialize(document);
-            return ffff;
+            return XDocumentToXmlDocumentSerializer.Default.Serialize(document);
         }
 
         private async Task<XmlDocument> ApplyPostprocessAsync(XDocument document, CancellationToken cancellationToken = default)
@@ -155,8 +154,7 @@ namespace dorbeTix.Claims.Service.Formatters.XmlWrapFormatter
                     ExecuteFunction(document, function);
                 }
             }
-            var ffff = await XDocumentToXmlDocumentSerializer.Default.SerializeAsync(document, cancellationToken);
-            return ffff;
+            return await XDocumentToXmlDocumentSerializer.Default.SerializeAsync(document, cancellationToken);
         }
 
         /// <summary>

@@ -119,7 +119,7 @@ public class Formatter : IValueFormatter<IEDIDocument>
         }
 
         int sIdx = document.GetSegments().IndexOf(start);
-        int eIdx = document.GetSegments().IndexOf(end) - sIdx + 1;
+        int segmentCount = document.GetSegments().IndexOf(end) - sIdx + 1;
 
         IList<IEDIElement>? elements = end.GetElements();
         if (elements == null)
@@ -141,7 +141,7 @@ public class Formatter : IValueFormatter<IEDIDocument>
 
         // Only the first sub-element of the first SE element is overwritten. If any part is
         // missing, the document is left unchanged.
-        subElements.FirstOrDefault()?.SetValue(eIdx.ToString());
+        subElements.FirstOrDefault()?.SetValue(segmentCount.ToString());
         return document;
     }
 

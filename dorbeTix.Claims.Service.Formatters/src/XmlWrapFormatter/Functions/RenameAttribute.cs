@@ -43,12 +43,12 @@ namespace dorbeTix.Claims.Service.Formatters.XmlWrapFormatter.Functions
                 if (attribute is not null)
                 {
                     // The parent is read before Remove, which detaches the attribute from it.
-                    XElement? oldTag = attribute.Parent;
+                    XElement? parent = attribute.Parent;
                     attribute.Remove();
                     XAttribute newAttribute = new(name, attribute.Value);
                     // The replacement goes at the end of the element's attribute list, so
                     // attribute order changes.
-                    oldTag!.Add(newAttribute);
+                    parent!.Add(newAttribute);
                     return true;
                 }
             }
