@@ -200,8 +200,8 @@ namespace LANLADOR.Security.Cryptography.Encryption.Basic
                 throw new NullReferenceException($"{nameof(Salt)} cannot be null. Please set an appropriate {nameof(Salt)} for encryption.");
             }
 
-            string encrptedData = await EncryptAsync(decodedData, cancellationToken);
-            if(!encrptedData.Equals(encodedData))
+            string encryptedData = await EncryptAsync(decodedData, cancellationToken);
+            if(!encryptedData.Equals(encodedData))
             {
                 throw new EncryptionValidationException("The supplied encrypted data does not match the original data.");
             }

@@ -20,7 +20,7 @@ namespace LANLADOR.Database.SQL.Abstractions.Generic
         /// <summary>
         /// The sql command parameter.
         /// </summary>
-        private readonly TCommandParameter _commandParamenter;
+        private readonly TCommandParameter _commandParameter;
 
         /// <summary>
         /// To detect redundant calls
@@ -42,7 +42,7 @@ namespace LANLADOR.Database.SQL.Abstractions.Generic
             // Neither argument is checked for null here, so a null only shows up when it is first
             // used.
             _command = command;
-            _commandParamenter = commandParameter;
+            _commandParameter = commandParameter;
         }
 
         /// <summary>
@@ -65,7 +65,7 @@ namespace LANLADOR.Database.SQL.Abstractions.Generic
                 return _command;
             }
 
-            _command.AddParameter(_commandParamenter);
+            _command.AddParameter(_commandParameter);
             // The flag is set only after AddParameter returns, so if AddParameter throws, a later
             // Build or Dispose tries again.
             _isBuilt = true;
@@ -85,7 +85,7 @@ namespace LANLADOR.Database.SQL.Abstractions.Generic
         /// Gets built parameter.
         /// </summary>
         /// <returns></returns>
-        public ISQLCommandParameter GetParameter() => _commandParamenter;
+        public ISQLCommandParameter GetParameter() => _commandParameter;
 
         /// <summary>
         /// Sets the data type.
@@ -96,7 +96,7 @@ namespace LANLADOR.Database.SQL.Abstractions.Generic
         {
             // Each With call applies to the parameter at once, not at Build. Calls made after
             // Build still reach the same parameter object that was passed to AddParameter.
-            _commandParamenter.SetDataType(dataType);
+            _commandParameter.SetDataType(dataType);
             return this;
         }
 
@@ -107,7 +107,7 @@ namespace LANLADOR.Database.SQL.Abstractions.Generic
         /// <returns></returns>
         public ISQLCommandParameterBuilder WithDirection(ParameterDirection direction)
         {
-            _commandParamenter.SetDirection(direction);
+            _commandParameter.SetDirection(direction);
             return this;
         }
 
@@ -119,7 +119,7 @@ namespace LANLADOR.Database.SQL.Abstractions.Generic
         /// <returns></returns>
         public ISQLCommandParameterBuilder WithLocalSetting(string key, object value)
         {
-            _commandParamenter.ConfigureLocalSetting(key, value);
+            _commandParameter.ConfigureLocalSetting(key, value);
             return this;
         }
 
@@ -130,7 +130,7 @@ namespace LANLADOR.Database.SQL.Abstractions.Generic
         /// <returns></returns>
         public ISQLCommandParameterBuilder WithName(string name)
         {
-            _commandParamenter.SetName(name);
+            _commandParameter.SetName(name);
             return this;
         }
 
@@ -141,7 +141,7 @@ namespace LANLADOR.Database.SQL.Abstractions.Generic
         /// <returns></returns>
         public ISQLCommandParameterBuilder WithSize(int size)
         {
-            _commandParamenter.SetSize(size);
+            _commandParameter.SetSize(size);
             return this;
         }
 
@@ -152,7 +152,7 @@ namespace LANLADOR.Database.SQL.Abstractions.Generic
         /// <returns></returns>
         public ISQLCommandParameterBuilder WithValue(object value)
         {
-            _commandParamenter.SetValue(value);
+            _commandParameter.SetValue(value);
             return this;
         }
 
