@@ -13,7 +13,7 @@ internal sealed class DefaultSecretCryptoService : ISecretCryptoService
     /// <summary>
     /// Size requested from the salt generator for each encryption.
     /// </summary>
-    internal const int  MASTER_KEY_SIZE_IN_BYTES = 24;
+    internal const int  SALT_SIZE_IN_BYTES = 24;
 
     public DefaultSecretCryptoService(ISaltGenerator<string> saltGenerator)
     {
@@ -22,7 +22,7 @@ internal sealed class DefaultSecretCryptoService : ISecretCryptoService
 
     public async Task<(string encryptedValue, string salt)> EncryptAsync(string value)
     {
-        string salt = await _saltGenerator.GenerateAsync(MASTER_KEY_SIZE_IN_BYTES);
+        string salt = await _saltGenerator.GenerateAsync(SALT_SIZE_IN_BYTES);
 
         // Encryption uses StringEncryptor but decryption uses RawStringDecryptor; changing either
         // side can make stored secrets unreadable.
