@@ -217,9 +217,7 @@ public class Formatter : IValueFormatter<IEDIDocument>
         try
         {
             var instance = GetFunctionExecutor(function);
-            var result = instance.Execute(document, segment);
-
-            return result;
+            return instance.Execute(document, segment);
         }
         catch (Exception error)
         {

@@ -55,8 +55,7 @@ namespace dorbeTix.Claims.Service.Formatters.XmlWrapFormatter
             // braces in the template must be doubled, and the combined text must parse as XML or
             // Parse throws.
             XDocument data = XDocument.Parse(string.Format(_schema.DataFormat, document.AsString()));
-            XmlDocument result = ApplyPostprocess(data);
-            return result;
+            return ApplyPostprocess(data);
         }
 
         public async Task<IDocument> FormatAsync(IDocument document, CancellationToken cancellationToken = default)
@@ -72,8 +71,7 @@ namespace dorbeTix.Claims.Service.Formatters.XmlWrapFormatter
             }
 
             XDocument data = XDocument.Parse(string.Format(_schema.DataFormat, document.AsString()));
-            XmlDocument result = await ApplyPostprocessAsync(data, cancellationToken);
-            return result;
+            return await ApplyPostprocessAsync(data, cancellationToken);
         }
 
         /// <summary>
@@ -114,10 +112,9 @@ namespace dorbeTix.Claims.Service.Formatters.XmlWrapFormatter
         private static IEnumerable<Type> FindFunctionExecutors()
         {
             const string ns = "dorbeTix.Claims.Service.Formatters.XmlWrapFormatter.Functions";
-            var executorTypes = Assembly.GetExecutingAssembly().GetTypes()
+            return Assembly.GetExecutingAssembly().GetTypes()
                 .Where(x => !string.IsNullOrEmpty(x.Namespace) && x.Namespace.Equals(ns, StringComparison.OrdinalIgnoreCase) &&
                     x.IsClass && typeof(IXmlFunctionExecutor).IsAssignableFrom(x));
-            return executorTypes;
         }
         private XmlDocument ApplyPostprocess(XDocument document)
         {
@@ -179,8 +176,7 @@ namespace dorbeTix.Claims.Service.Formatters.XmlWrapFormatter
         {
             // Names match without regard to case; when several types share a name, the first one
             // found wins.
-            var functionExecutor = _functionExecutorTypes.FirstOrDefault(x => x.Name.Equals(function.Name, StringComparison.OrdinalIgnoreCase));
-            return functionExecutor;
+            return _functionExecutorTypes.FirstOrDefault(x => x.Name.Equals(function.Name, StringComparison.OrdinalIgnoreCase));
         }
 
         private IXmlFunctionExecutor GetFunctionExecutor(Function function)
@@ -188,8 +184,7 @@ namespace dorbeTix.Claims.Service.Formatters.XmlWrapFormatter
             var executorType = FindFunctionExecutor(function) ?? throw new Exception("Could not find function executor class");
             // Each call creates a new executor, passing the Function to its constructor, so every
             // executor needs a constructor taking a Function.
-            var executor = (Activator.CreateInstance(executorType, function) as IXmlFunctionExecutor) ?? throw new Exception("Could not initialize function executor");
-            return executor;
+            return (Activator.CreateInstance(executorType, function) as IXmlFunctionExecutor) ?? throw new Exception("Could not initialize function executor");
         }
     }
 }

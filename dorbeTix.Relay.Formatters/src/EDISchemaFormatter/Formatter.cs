@@ -208,8 +208,7 @@ public class Formatter : IValueFormatter<IEDIDocument>
     {
         // A new executor is built for every call. The Function is passed as the only constructor
         // argument, so each executor needs a public constructor that takes a Function.
-        var executor = (IFunctionExecutor?)Activator.CreateInstance(FindFunctionExecutor(function) ?? throw new Exception("Could not find function executor class"), function) ?? throw new Exception("Could not initialize function executor");
-        return executor;
+        return (IFunctionExecutor?)Activator.CreateInstance(FindFunctionExecutor(function) ?? throw new Exception("Could not find function executor class"), function) ?? throw new Exception("Could not initialize function executor");
     }
 
     #endregion Private Methods

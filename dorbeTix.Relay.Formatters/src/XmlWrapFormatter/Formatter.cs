@@ -182,10 +182,7 @@ public sealed class Formatter : IValueFormatter<IDocument>, IFormatter
 	{
 		try
 		{
-			var functionExecutor = GetFunctionExecutor(function);
-			var result = functionExecutor.Execute(document);
-
-			return result;
+			return GetFunctionExecutor(function).Execute(document);
 		}
 		catch (Exception ex)
 		{
