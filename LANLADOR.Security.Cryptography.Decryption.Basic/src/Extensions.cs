@@ -16,8 +16,7 @@ namespace LANLADOR.Security.Cryptography.Decryption.Basic
             var contents = streamReader.ReadToEnd();
             for (var i = 0; i < contents.Length; i++)
             {
-                var character = contents[i];
-                secureString.AppendChar(character);
+                secureString.AppendChar(contents[i]);
             }
 
             return secureString;

@@ -171,9 +171,7 @@ namespace LANLADOR.Security.Cryptography.Decryption.Basic
             using var engine = new BasicEncryptionEngine(Encoding, Algorithm);
             using var reader = engine.DecryptFrom(Salt, encodedData);
 
-            var decryption = await reader.ReadToEndAsync();
-
-            return decryption;
+            return await reader.ReadToEndAsync();
         }
 
         /// <inheritdoc/>
@@ -184,8 +182,7 @@ namespace LANLADOR.Security.Cryptography.Decryption.Basic
         {
             if (encodedData is string encryptedString)
             {
-                var decryption = await DecryptAsync(encryptedString, cancellationToken);
-                return decryption;
+                return await DecryptAsync(encryptedString, cancellationToken);
             }
 
             throw new InvalidOperationException($"An encoded data of type '{encodedData.GetType()}' is not supported");

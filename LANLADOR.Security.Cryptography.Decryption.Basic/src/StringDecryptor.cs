@@ -183,8 +183,7 @@ namespace LANLADOR.Security.Cryptography.Decryption.Basic
         {
             if (encodedData is string encryptedString)
             {
-                var decryption = await DecryptAsync(encryptedString, cancellationToken);
-                return decryption;
+                return await DecryptAsync(encryptedString, cancellationToken);
             }
 
             throw new InvalidOperationException($"An encoded data of type '{encodedData.GetType()}' is not supported");

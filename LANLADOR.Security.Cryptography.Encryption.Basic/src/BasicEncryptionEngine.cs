@@ -22,7 +22,7 @@ namespace LANLADOR.Security.Cryptography.Encryption.Basic
         public BasicEncryptionEngine(Encoding encoding, SymmetricAlgorithm symmetricAlgorithm)
         {
             _encoding = encoding ?? throw new ArgumentNullException(nameof(encoding));
-            _algorithm = symmetricAlgorithm as SymmetricAlgorithm ?? throw new ArgumentNullException(nameof(symmetricAlgorithm));
+            _algorithm = symmetricAlgorithm ?? throw new ArgumentNullException(nameof(symmetricAlgorithm));
             _disposeAlgorithm = false;
         }
 

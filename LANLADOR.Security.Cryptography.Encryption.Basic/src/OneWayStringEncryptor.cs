@@ -141,8 +141,7 @@ namespace LANLADOR.Security.Cryptography.Encryption.Basic
         {
             if(decodedData is string safeData)
             {
-                string encryptedData = await EncryptAsync(safeData, cancellationToken);
-                return encryptedData;
+                return await EncryptAsync(safeData, cancellationToken);
             }
 
             throw new InvalidOperationException($"An unsafe data of type '{decodedData.GetType()}' is not supported");

@@ -127,8 +127,7 @@ namespace LANLADOR.Security.Cryptography.Encryption.Basic
         {
             if(decodedData is string safeData)
             {
-                string encryptedData = await EncryptAsync(safeData, cancellationToken);
-                return encryptedData;
+                return await EncryptAsync(safeData, cancellationToken);
             }
 
             throw new InvalidOperationException($"A decoded data of type '{decodedData.GetType()}' is not supported");

@@ -65,8 +65,7 @@ internal sealed class DorbeTixDatabaseSecretManagerAsync : ISecretManagerAsync
         SecretEntity secretEntity = await _secretsDatabaseAccessor.GetSecretAsync(secretId, version, cancellationToken);
         EnsureSecretIsNotNull(secretId, secretEntity);
 
-        string decryptedSecret = await _secretCryptoService.DecryptAsync(secretEntity?.Secret, secretEntity?.Salt);
-        return decryptedSecret;
+        return await _secretCryptoService.DecryptAsync(secretEntity?.Secret, secretEntity?.Salt);
     }
 
     /// <summary>
