@@ -24,7 +24,7 @@ internal class Program
     /// </summary>
     private static readonly Dictionary<Type, ICommand<IVerb>> _commands = new()
     {
-        { typeof(CreateConnStr), (ICommand<IVerb>)new CreateConnStrCommand() }
+        { typeof(CreateConnStr), new CreateConnStrCommand() }
     };
 
     private static async Task<int> Main(string[] args)

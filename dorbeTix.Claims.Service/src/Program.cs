@@ -148,9 +148,7 @@ public class Program
         builder.Services.AddSecretManager ( executingAssemblyName, (service) =>
         {
             var connectionStringProvider = service.GetRequiredService<IConnectionStringProvider> ();
-            var connectionString = connectionStringProvider.GetConnectionString ();
-
-            return connectionString;
+            return connectionStringProvider.GetConnectionString ();
         } );
 
         builder.Services.AddScoped<MasterKeyProvider> ();

@@ -20,12 +20,11 @@ internal sealed class CreateConnStrCommand : ICommand<IVerb>
 
         createConnStr.FilePath = Utils.FormatPath(createConnStr.FilePath);
 
-        var value = createConnStr.ConnectionString;
         using var stringEncryptor = new StringEncryptor();
 
         // Salt is read after encryption from the same encryptor instance, so both lines come from
         // one call.
-        var encryptedValue = await stringEncryptor.EncryptAsync(value, cancellationToken);
+        var encryptedValue = await stringEncryptor.EncryptAsync(createConnStr.ConnectionString, cancellationToken);
 
         // File layout is three lines in fixed order: marker, salt, ciphertext.
         string[] lines =

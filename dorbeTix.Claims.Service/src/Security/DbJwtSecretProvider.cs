@@ -24,8 +24,7 @@ internal sealed class DbJwtSecretProvider : IJwtSecretProvider
     {
         try
         {
-            var result = await GetIssuerKey ();
-            return result;
+            return await GetIssuerKey ();
         } catch ( Exception ex )
         {
             _logger.LogError ( ex, "Failed to get issuer key from the database." );

@@ -119,11 +119,8 @@ internal sealed class EligibilityService : IEligibilityContract
     {
         _logger.LogInformation ( "Setting up SeltaNor as the Service Provider." );
 
-        IEDIDocument eligibilityDocument;
-
         // Deserialize the message to make changes to it later on.
-        var inputDocument = await EDISerializer.Default.DeserializeAsync<IEDIDocument> ( message, cancellationToken );
-        eligibilityDocument = inputDocument;
+        var eligibilityDocument = await EDISerializer.Default.DeserializeAsync<IEDIDocument> ( message, cancellationToken );
 
         // Apply request formatters
         eligibilityDocument = (IEDIDocument) FormatInputDocument ( eligibilityDocument, serviceProviderOptions );

@@ -80,8 +80,7 @@ internal sealed class EligibilityService : IEligibilityContract
         // than SeltaNor ends in the exception below.
         if (options.Eligibility.ActiveServiceProvider.Equals(Define.SERVICE_PROVIDER_SELTANOR, StringComparison.OrdinalIgnoreCase))
         {
-            var response = await DXCLookupAsync(message, serviceProviderOptions, cancellationToken);
-            return response;
+            return await DXCLookupAsync(message, serviceProviderOptions, cancellationToken);
         }
 
         throw new InvalidConfigurationException(nameof(options.Eligibility.ActiveServiceProvider), "Service provider not implemented!");
@@ -135,9 +134,7 @@ internal sealed class EligibilityService : IEligibilityContract
         var configuration = new Formatters.EDISchemaFormatter.Configuration(options);
         var formatter = new XmlTemplateFormatter(configuration, _logger);
 
-        var result = ((Formatters.EDISchemaFormatter.Formatter)formatter).Format(document);
-
-        return result;
+        return formatter.Format(document);
     }
 
     /// <summary>
@@ -153,9 +150,7 @@ internal sealed class EligibilityService : IEligibilityContract
 
         // The cast throws if the formatter returns something other than an XML document; that
         // surfaces as a formatting error.
-        var result = (LANLADOR.Serialization.XML.Abstractions.IXmlDocument)formatter.Format(document);
-
-        return result;
+        return (LANLADOR.Serialization.XML.Abstractions.IXmlDocument)formatter.Format(document);
     }
 
     /// <summary>
