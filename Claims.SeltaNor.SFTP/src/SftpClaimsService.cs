@@ -256,13 +256,13 @@ public class SftpClaimsService : IClaimsService, IPlugin
         
         // The key is the directory and the value marks it as medical, so each listed file
         // remembers where it came from.
-        var medicalDirectories = new[]
+        var downloadDirectories = new[]
         {
             new KeyValuePair<string, bool>(_claimPathProvider.GetDownloadDirectory(), false),
             new KeyValuePair<string, bool>(_claimPathProvider.GetDownloadDirectory(true), true), 
         };
 
-        foreach (var directory in medicalDirectories)
+        foreach (var directory in downloadDirectories)
         {
             // Loop through all the files for all the directories.
             await foreach (var item in client.ListDirectoryAsync(directory.Key, cancellationToken))

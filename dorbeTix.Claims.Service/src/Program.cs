@@ -145,9 +145,9 @@ public class Program
 
         // Falls back to a fixed name when the assembly name cannot be read.
         var executingAssemblyName = Assembly.GetExecutingAssembly ()?.GetName ()?.Name ?? "dorbeTix.Claims.Service";
-        builder.Services.AddSecretManager ( executingAssemblyName, (service) =>
+        builder.Services.AddSecretManager ( executingAssemblyName, provider =>
         {
-            var connectionStringProvider = service.GetRequiredService<IConnectionStringProvider> ();
+            var connectionStringProvider = provider.GetRequiredService<IConnectionStringProvider> ();
             return connectionStringProvider.GetConnectionString ();
         } );
 

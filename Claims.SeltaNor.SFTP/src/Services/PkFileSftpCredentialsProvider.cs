@@ -81,22 +81,22 @@ namespace Claims.SeltaNor.SFTP.Services
 
             // The configured path is formatted first, so the empty check applies to the formatted
             // result.
-            string keyFile = Utils.FormatPath(sftpCredentialsOptions.KeyFile);
-            if (string.IsNullOrEmpty(keyFile))
+            string keyFilePath = Utils.FormatPath(sftpCredentialsOptions.KeyFile);
+            if (string.IsNullOrEmpty(keyFilePath))
             {
                 throw new NullReferenceException("The key file path cannot be null.");
             }
 
-            if (!File.Exists(keyFile))
+            if (!File.Exists(keyFilePath))
             {
-                throw new FileNotFoundException($"Key \"{keyFile}\" was not found.");
+                throw new FileNotFoundException($"Key \"{keyFilePath}\" was not found.");
             }
 
-            var keyFileProvider = new TextKeyFile();
+            var keyFile = new TextKeyFile();
             // The key file must be loaded before its content and hash are read below.
-            await keyFileProvider.LoadAsync(keyFile, 1024, cancellationToken);
+            await keyFile.LoadAsync(keyFilePath, 1024, cancellationToken);
 
-            var keyLines = keyFileProvider.GetContent() ?? throw new NullReferenceException("Could not load key file contents.");
+            var keyLines = keyFile.GetContent() ?? throw new NullReferenceException("Could not load key file contents.");
             string[] keyContentsArr = keyLines.ToArray();
 
             // The first line holds the encrypted user name and the second the password; any lines
@@ -108,7 +108,7 @@ namespace Claims.SeltaNor.SFTP.Services
 
             // The salt comes from the loaded key file's hash, so it must be set before either
             // decrypt call below.
-            _decryptor.Salt = keyFileProvider.GetHash();
+            _decryptor.Salt = keyFile.GetHash();
             using SecureString username = await _decryptor.DecryptAsync(keyContentsArr[0], cancellationToken);
             using SecureString password = await _decryptor.DecryptAsync(keyContentsArr[1], cancellationToken);
 
