@@ -15,8 +15,8 @@ namespace BackEnd.Tests.Claims;
 /// <summary>
 /// The claims service's real Program, set up as the README says: a stand-in database made from the
 /// sql files holding the SYSOPTS issuer key, the connection string in a key file made by the
-/// connection-string generator, a second key file whose hash salts the documents, the SFTP key file of the plug-in's settings, and
-/// (through the SOAP fixture) the clearing house's stand-in.
+/// connection-string generator, a second key file whose hash salts the documents, the SFTP key
+/// file of the plug-in's settings, and (through the SOAP fixture) the clearing house's stand-in.
 /// </summary>
 internal sealed class ClaimsServiceHost : WebApplicationFactory<dorbeTix.Claims.Service.Program>
 {

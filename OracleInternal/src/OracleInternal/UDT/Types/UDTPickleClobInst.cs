@@ -83,9 +83,9 @@ namespace OracleInternal.UDT.Types
                 return;
             }
 
+            ReleaseResource();
             // The locator is kept in both fields, so the base class sees the same bytes as the
             // CLOB handle.
-            ReleaseResource();
             m_imageLen = udtImageReader.ReadLength();
             if (m_imageLen > 0)
             {
