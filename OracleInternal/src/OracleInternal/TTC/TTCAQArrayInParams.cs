@@ -121,10 +121,6 @@ namespace OracleInternal.TTC
 					Oracle.ManagedDataAccess.Client.OracleAQMessage.JSON_TOID);
 
 				clientTransformationProperty = _aqEnqueueOptions.m_transformation;
-				// This return skips the shared extension block and InitFlag, so an enqueue
-				// transformation is never sent as an extension and aqiflg stays 0 until Marshal
-				// recomputes it.
-				return;
 			}
 			else
 			{
@@ -705,8 +701,7 @@ namespace OracleInternal.TTC
 			//Another 4B amount of space.
 			m_marshallingEngine.MarshalUB4(0);		//Null-0.
 
-			// Recomputed like InitFlag because the enqueue constructor path returns before
-			// InitFlag runs.
+			// Recomputed like InitFlag.
 			aqiflg = 0;
 			if(aqxaqopt == AQTTC_ENQUEUE)
 			{

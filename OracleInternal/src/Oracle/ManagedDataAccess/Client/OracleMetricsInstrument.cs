@@ -22,8 +22,8 @@ namespace Oracle.ManagedDataAccess.Client
         m_valuesProvider = valuesProvider;
       }
 
-      // Any counter type other than ObservableGauge produces an observable counter.
-      if(counterType == CounterType.ObservableGauge)
+      // A per-second rate rises and falls, so it is a gauge; raw totals produce an observable counter.
+      if(counterType == CounterType.RatePerSecond)
       {
         m_instrument = meter.CreateObservableGauge(name,
                                                   GetMeasurements,

@@ -32,9 +32,8 @@ namespace OracleInternal.Json.Binary
         {
             int offset = GetOffsetWithError(i);
             bool b = GetBooleanInternal(offset);
-            // A value that is not true is rejected, so false and non-boolean elements both throw
-            // here.
-            if (!b)
+            // A stored false is returned as it is; a non-boolean element throws here.
+            if (!b && m_ctx.m_osonBuffer.GetUB1(offset) != OsonConstants.JZNOCT_JBOOLF_C)
             {
                 throw new InvalidCastException();
             }

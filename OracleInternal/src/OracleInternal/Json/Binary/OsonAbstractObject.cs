@@ -82,7 +82,7 @@ namespace OracleInternal.Json.Binary
             {
                 throw new NullReferenceException();
             }
-            // Unlike the array version, a non-true value returns false here instead of throwing.
+            // Unlike the array version, a non-boolean value returns false here instead of throwing.
             return GetBooleanInternal(offset);
         }
 
